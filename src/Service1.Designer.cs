@@ -1,0 +1,18 @@
+namespace WindowsService1
+{
+    partial class Service1
+    {
+        private System.ComponentModel.IContainer components = null;
+        protected override void Dispose(bool disposing) {
+            if (disposing && components != null) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.ServiceName = "CalreRo";
+        }
+    }
+}
