@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -82,7 +83,7 @@ namespace WindowsService1
         /// </summary>
         public static bool IsServerConnected()
         {
-            SqlConnection cn = new SqlConnection("Data Source=192.168.1.18;Initial Catalog=EVLANEX;Persist Security Info=True;User ID=sa;Password=<password>");
+            SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["EVLANEX"].ConnectionString);
             try
             {
                 cn.Open();
@@ -95,7 +96,7 @@ namespace WindowsService1
         }
         public void WriteToData()
         {
-            SqlConnection cn = new SqlConnection("Data Source=192.168.1.18;Initial Catalog=EVLANEX;Persist Security Info=True;User ID=sa;Password=<password>"); 
+            SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["EVLANEX"].ConnectionString); 
             string CPUClock = GetComponent("Win32_Processor", "Name");
             string GPU = GetComponent("Win32_VideoCOntroller", "Name");
             string MainboardSeri = GetComponent("Win32_BaseBoard", "SerialNumber");
