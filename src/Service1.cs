@@ -155,10 +155,11 @@ namespace WindowsService1
                                 cn.Open();
                                 cmd.ExecuteNonQuery();
                             }
-                            // After replay the backlog is renamed with day-month-year. The next
-                            // outage then starts a fresh Disconnect.txt, and rows are not sent
-                            // twice.
-                            File.Move("Disconnect.txt", "Disconnect"+DateTime.Now.Day.ToString()+"-"+DateTime.Now.Month.ToString()+"-"+DateTime.Now.Year.ToString()+".txt");
+                            // After replay the backlog is added to the day's file, named with
+                            // day-month-year, and deleted. The next outage then starts a fresh
+                            // Disconnect.txt, and rows are not sent twice.
+                            File.AppendAllLines("Disconnect"+DateTime.Now.Day.ToString()+"-"+DateTime.Now.Month.ToString()+"-"+DateTime.Now.Year.ToString()+".txt", data);
+                            File.Delete("Disconnect.txt");
                         }
                     }
                     catch (Exception)

@@ -114,7 +114,7 @@ namespace WindowsService1.Tests
         }
 
         [Fact]
-        public void ReplayInsertsTheBacklogAndKeepsItInTheDaysFile()
+        public void ReplayInsertsTheBacklogOnceAndKeepsItInTheDaysFile()
         {
             string[] backlog = { "1/2/2026 10:00:00~a" + new string('~', 13), "1/2/2026 10:05:00~b" + new string('~', 13) };
             File.WriteAllLines("Disconnect.txt", backlog);
@@ -128,6 +128,14 @@ namespace WindowsService1.Tests
             Assert.Equal(new[] { "a", "b", Environment.MachineName }, rows.Select(row => row[1]));
             Assert.False(File.Exists("Disconnect.txt"));
             Assert.Equal(backlog, File.ReadAllLines(Today));
+
+            // A second outage on the same day: its backlog is sent once and joins the day's file.
+            File.WriteAllLines("Disconnect.txt", backlog.Reverse());
+            service.WriteToData();
+            service.WriteToData();
+
+            Assert.Equal(new[] { "b", "a", Environment.MachineName, Environment.MachineName }, Rows().Skip(3).Select(row => row[1]));
+            Assert.Equal(backlog.Concat(backlog.Reverse()), File.ReadAllLines(Today));
         }
 
         [Fact]
