@@ -113,7 +113,8 @@ namespace SqlServer
                         }
                         else if (header[0] == 0x03)
                         {
-                            Execute(new BinaryReader(new MemoryStream(message.ToArray())), db, w);
+                            message.Position = 0;
+                            Execute(new BinaryReader(message), db, w);
                         }
                         else
                         {

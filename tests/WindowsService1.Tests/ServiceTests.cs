@@ -40,18 +40,13 @@ namespace WindowsService1.Tests
 
         public void Dispose()
         {
-            StopServer();
+            server?.Stop();
+            SqlConnection.ClearAllPools();
         }
 
         void StartServer()
         {
             server = SqlServer.Program.Start(1433, "EVLANEX.db");
-        }
-
-        void StopServer()
-        {
-            server?.Stop();
-            SqlConnection.ClearAllPools();
         }
 
         static List<string[]> Rows()
