@@ -87,6 +87,7 @@ namespace WindowsService1
             try
             {
                 cn.Open();
+                cn.Close();
                 return true;
             }
             catch(SqlException)
@@ -100,7 +101,7 @@ namespace WindowsService1
             string CPUClock = GetComponent("Win32_Processor", "Name");
             string GPU = GetComponent("Win32_VideoCOntroller", "Name");
             string MainboardSeri = GetComponent("Win32_BaseBoard", "SerialNumber");
-            string BIOSSeri = GetComponent("Win32_BaseBoard", "SerialNumber");
+            string BIOSSeri = GetComponent("Win32_BIOS", "SerialNumber");
             string ComputerName = GetComponent("Win32_ComputerSystem ", "name");
             string Model = GetComponent("Win32_ComputerSystem ", "Model");
             string UserName = GetComponent("Win32_ComputerSystem ", "UserName");
@@ -119,13 +120,18 @@ namespace WindowsService1
             {
                 if(IsServerConnected() == true)
                 {
+                    // The backlog's rows and how many of them are in, so that a row that fails
+                    // leaves only itself and the rows after it for the next replay.
+                    string[] data = null;
+                    int sent = 0;
+                    string day = "Disconnect"+DateTime.Now.Day.ToString()+"-"+DateTime.Now.Month.ToString()+"-"+DateTime.Now.Year.ToString()+".txt";
                     try
                     {
                         // If Disconnect.txt does not exist, this throws. The catch below swallows
                         // it, so the current snapshot is still inserted.
                         if (new FileInfo("Disconnect.txt").Length != 0)
                         {
-                            var data = System.IO.File.ReadAllLines("Disconnect.txt");
+                            data = System.IO.File.ReadAllLines("Disconnect.txt");
                             foreach (var row in data)
                             {
                                 // Opening a connection that is already open throws, so it is
@@ -154,16 +160,22 @@ namespace WindowsService1
                                 cmd.Parameters.Add("@DiskInfor", (tokenData[14]));
                                 cn.Open();
                                 cmd.ExecuteNonQuery();
+                                sent++;
                             }
                             // After replay the backlog is added to the day's file, named with
                             // day-month-year, and deleted. The next outage then starts a fresh
                             // Disconnect.txt, and rows are not sent twice.
-                            File.AppendAllLines("Disconnect"+DateTime.Now.Day.ToString()+"-"+DateTime.Now.Month.ToString()+"-"+DateTime.Now.Year.ToString()+".txt", data);
+                            File.AppendAllLines(day, data);
                             File.Delete("Disconnect.txt");
                         }
                     }
                     catch (Exception)
                     {
+                        if (sent > 0 && sent < data.Length)
+                        {
+                            File.AppendAllLines(day, data.Take(sent));
+                            File.WriteAllLines("Disconnect.txt", data.Skip(sent));
+                        }
                         Console.Write("OK");
                     }
                     // The replay loop or the catch can leave the connection open, and the Open
@@ -205,6 +217,8 @@ namespace WindowsService1
             {
                 Console.Write("Not OK");
             }
+            // The connection goes back to the pool whether the insert worked or not.
+            cn.Close();
         }
 
         private void OnElapsedTime(object source, ElapsedEventArgs e)
@@ -259,7 +273,7 @@ namespace WindowsService1
             {
                 // Disks are joined with no separator between them. Size is the raw byte count from
                 // WMI.
-                sth = sth + "Name: " + mo["Model"].ToString() + ". Serial: " + mo["SerialNumber"].ToString() + ". Size: " + mo["Size"].ToString();
+                sth = sth + "Name: " + Convert.ToString(mo["Model"]) + ". Serial: " + Convert.ToString(mo["SerialNumber"]) + ". Size: " + Convert.ToString(mo["Size"]);
             }
             return sth;
         }

@@ -53,6 +53,9 @@ namespace System.Management
                 case "win32_baseboard":
                     found.Add(new ManagementObject("SerialNumber", Read("/sys/class/dmi/id/board_serial")));
                     break;
+                case "win32_bios":
+                    found.Add(new ManagementObject("SerialNumber", Read("/sys/class/dmi/id/product_serial")));
+                    break;
                 case "win32_computersystem":
                     found.Add(new ManagementObject("Name", Environment.MachineName, "Model", Read("/sys/class/dmi/id/product_name"), "UserName", Environment.UserName));
                     break;
@@ -62,8 +65,8 @@ namespace System.Management
                     break;
                 case "win32_diskdrive":
                     foreach (string disk in Directory.GetFileSystemEntries("/sys/block").Where(d => Directory.Exists(d + "/device")))
-                        found.Add(new ManagementObject("Model", Read(disk + "/device/model") ?? "",
-                            "SerialNumber", Read(disk + "/serial") ?? Read(disk + "/device/serial") ?? "",
+                        found.Add(new ManagementObject("Model", Read(disk + "/device/model"),
+                            "SerialNumber", Read(disk + "/serial") ?? Read(disk + "/device/serial"),
                             "Size", ulong.Parse(Read(disk + "/size")) * 512));
                     break;
             }

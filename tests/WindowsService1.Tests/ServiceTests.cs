@@ -93,6 +93,10 @@ namespace WindowsService1.Tests
             Call(service, "OnStop");
 
             Assert.Equal(2, Rows().Count);
+            // Every connection went back to the pool: once it is cleared, /proc/net/tcp lists none
+            // established (01) to port 1433 (0599).
+            SqlConnection.ClearAllPools();
+            Assert.DoesNotContain(File.ReadLines("/proc/net/tcp"), line => line.Contains(":0599 01 "));
         }
 
         [Fact]
@@ -131,6 +135,14 @@ namespace WindowsService1.Tests
 
             Assert.Equal(new[] { "b", "a", Environment.MachineName, Environment.MachineName }, Rows().Skip(3).Select(row => row[1]));
             Assert.Equal(backlog.Concat(backlog.Reverse()), File.ReadAllLines(Today));
+
+            // A line cut short fails mid-replay: the row before it is sent once, and the line stays.
+            File.WriteAllLines("Disconnect.txt", new[] { backlog[0], "cut short" });
+            service.WriteToData();
+            service.WriteToData();
+
+            Assert.Equal(3, Rows().Count(row => row[1] == "a"));
+            Assert.Equal(new[] { "cut short" }, File.ReadAllLines("Disconnect.txt"));
         }
 
         [Fact]
