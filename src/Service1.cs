@@ -99,15 +99,15 @@ namespace WindowsService1
         {
             SqlConnection cn = new SqlConnection(ConfigurationManager.ConnectionStrings["EVLANEX"].ConnectionString); 
             string CPUClock = GetComponent("Win32_Processor", "Name");
-            string GPU = GetComponent("Win32_VideoCOntroller", "Name");
+            string GPU = GetComponent("Win32_VideoController", "Name");
             string MainboardSeri = GetComponent("Win32_BaseBoard", "SerialNumber");
             string BIOSSeri = GetComponent("Win32_BIOS", "SerialNumber");
-            string ComputerName = GetComponent("Win32_ComputerSystem ", "name");
-            string Model = GetComponent("Win32_ComputerSystem ", "Model");
-            string UserName = GetComponent("Win32_ComputerSystem ", "UserName");
+            string ComputerName = GetComponent("Win32_ComputerSystem", "Name");
+            string Model = GetComponent("Win32_ComputerSystem", "Model");
+            string UserName = GetComponent("Win32_ComputerSystem", "UserName");
             // TotalVisibleMemorySize is in kilobytes. Integer division by 1,000,000 gives whole
             // units with the fraction dropped, e.g. 16,676,284 becomes 16.
-            int TotalMemory = Convert.ToInt32(GetComponent("Win32_OperatingSystem ", "TotalVisibleMemorySize"))/1000000;
+            int TotalMemory = Convert.ToInt32(GetComponent("Win32_OperatingSystem", "TotalVisibleMemorySize"))/1000000;
             // This checks the service's own identity, LocalSystem as set by the installer, not the
             // signed-in user. It yields "True" or "False".
             string IsAdmin = IsAdministrator();

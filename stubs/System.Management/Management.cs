@@ -19,7 +19,7 @@ namespace System.Management
 
         public object this[string propertyName]
         {
-            get { return properties[propertyName.Trim()]; }
+            get { return properties[propertyName]; }
         }
     }
 
@@ -39,7 +39,7 @@ namespace System.Management
         public List<ManagementObject> Get()
         {
             var found = new List<ManagementObject>();
-            switch (queryString.Trim().Split(' ').Last().ToLowerInvariant())
+            switch (queryString.Split(' ').Last().ToLowerInvariant())
             {
                 case "win32_processor":
                     string cpu = Field("/proc/cpuinfo", "model name");
