@@ -152,7 +152,7 @@ namespace WindowsService1
                                 cmd.Parameters.Add("@CPU", (tokenData[6]));
                                 cmd.Parameters.Add("@GPU", (tokenData[7]));
                                 cmd.Parameters.Add("@Board", (tokenData[8]));
-                                cmd.Parameters.Add("@RAM", tokenData[9].ToString());
+                                cmd.Parameters.Add("@RAM", tokenData[9]);
                                 cmd.Parameters.Add("@SeriRAM", (tokenData[10]));
                                 cmd.Parameters.Add("@DiskComputer", (tokenData[11]));
                                 cmd.Parameters.Add("@MAC", (tokenData[12]));
@@ -280,7 +280,6 @@ namespace WindowsService1
         public string TotalDisk()
         {
             DriveInfo[] allDrives = DriveInfo.GetDrives();
-            long total = 0;
             string drivecomputer = "";
             foreach (DriveInfo d in allDrives)
             {
@@ -305,7 +304,6 @@ namespace WindowsService1
                 // the scan continues to the next adapter.
                 if (sMacAddress == String.Empty)// only return MAC Address from first card  
                 {
-                    IPInterfaceProperties properties = adapter.GetIPProperties();
                     sMacAddress = adapter.GetPhysicalAddress().ToString();
                 }
 
