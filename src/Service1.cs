@@ -111,7 +111,7 @@ namespace WindowsService1
             // This checks the service's own identity, LocalSystem as set by the installer, not the
             // signed-in user. It yields "True" or "False".
             string IsAdmin = IsAdministrator();
-            string message = AppList();
+            string applist = AppList();
             string diskinfor = DiskInfor();
             string diskcomputer = TotalDisk();
             string mac = GetMACAddress();
@@ -197,7 +197,7 @@ namespace WindowsService1
                     cmd2.Parameters.Add("@SeriRAM", (BIOSSeri));
                     cmd2.Parameters.Add("@DiskComputer", (diskcomputer));
                     cmd2.Parameters.Add("@MAC", (mac));
-                    cmd2.Parameters.Add("@AppList", (message));
+                    cmd2.Parameters.Add("@AppList", (applist));
                     cmd2.Parameters.Add("@DiskInfor", (diskinfor));
                     cn.Open();
                     cmd2.ExecuteNonQuery();
@@ -206,7 +206,7 @@ namespace WindowsService1
                 {
                     // The field order here must stay in step with the tokenData indices used in
                     // the replay above. Each record is one line.
-                    string data = DateTime.Now.ToString() + "~" + ComputerName + "~" + UserName + "~" + IsAdmin + "~" + WindowsIdentity.GetCurrent().Name + "~" + Model + "~" + CPUClock + "~" + GPU + "~" + MainboardSeri + "~" + TotalMemory + "~" + BIOSSeri + "~" + diskcomputer + "~" + mac + "~" + message + "~" + diskinfor +"\n";
+                    string data = DateTime.Now.ToString() + "~" + ComputerName + "~" + UserName + "~" + IsAdmin + "~" + WindowsIdentity.GetCurrent().Name + "~" + Model + "~" + CPUClock + "~" + GPU + "~" + MainboardSeri + "~" + TotalMemory + "~" + BIOSSeri + "~" + diskcomputer + "~" + mac + "~" + applist + "~" + diskinfor +"\n";
                     File.AppendAllText("Disconnect.txt", data);
                 }
                    
@@ -268,14 +268,14 @@ namespace WindowsService1
         public string DiskInfor()
         {
             ManagementObjectSearcher mos =  new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-            string sth = "";
+            string diskinfor = "";
             foreach (ManagementObject mo in mos.Get())
             {
                 // Disks are joined with no separator between them. Size is the raw byte count from
                 // WMI.
-                sth = sth + "Name: " + Convert.ToString(mo["Model"]) + ". Serial: " + Convert.ToString(mo["SerialNumber"]) + ". Size: " + Convert.ToString(mo["Size"]);
+                diskinfor = diskinfor + "Name: " + Convert.ToString(mo["Model"]) + ". Serial: " + Convert.ToString(mo["SerialNumber"]) + ". Size: " + Convert.ToString(mo["Size"]);
             }
-            return sth;
+            return diskinfor;
         }
         public string TotalDisk()
         {
@@ -314,15 +314,15 @@ namespace WindowsService1
         /// When several instances exist, the last one's value wins. It returns an empty string if
         /// there are none or the property is null.
         /// </summary>
-        public string GetComponent(string hwclass, string systax)
+        public string GetComponent(string hwclass, string property)
         {
             ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass);
-            string computername = "";
+            string component = "";
             foreach (ManagementObject mo in mos.Get())
             {
-                computername = Convert.ToString(mo[systax]);
+                component = Convert.ToString(mo[property]);
             }
-            return computername;
+            return component;
         }
         public void WriteToFile(string Message)
         {
